@@ -362,8 +362,7 @@ namespace WinIn
                 var handler = new HttpClientHandler
                 {
                     AutomaticDecompression = System.Net.DecompressionMethods.GZip |
-                                             System.Net.DecompressionMethods.Deflate |
-                                             System.Net.DecompressionMethods.Brotli
+                                             System.Net.DecompressionMethods.Deflate
                 };
                 using var http = new System.Net.Http.HttpClient(handler)
                 {
