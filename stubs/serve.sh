@@ -1,15 +1,19 @@
 #!/usr/bin/env bash
 # Stand-in for the download server download.talmeza.example: (re)starts nginx with stubs/nginx.conf,
-# serving stubs/www. Once, it makes a self-signed certificate that Mono trusts and maps the host to
-# 127.0.0.1 in /etc/hosts. Run as root.
+# serving stubs/www. Once for the machine, it makes a self-signed certificate that Mono trusts and maps
+# the host to 127.0.0.1 in /etc/hosts. Run as root.
 set -euo pipefail
 cd "$(dirname "$0")"
 mkdir -p www
-if [ ! -f cert.pem ]; then
+# Mono trusts the certificate machine-wide, so there is one for the machine, not one for each checkout.
+pki=/var/lib/winin-stub
+if [ ! -f "$pki/cert.pem" ]; then
+    mkdir -p "$pki"
     openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=download.talmeza.example" \
-        -addext "subjectAltName=DNS:download.talmeza.example" -keyout key.pem -out cert.pem
-    cert-sync cert.pem
+        -addext "subjectAltName=DNS:download.talmeza.example" -keyout "$pki/key.pem" -out "$pki/cert.pem"
+    cert-sync "$pki/cert.pem"
 fi
+cp "$pki/cert.pem" "$pki/key.pem" .
 grep -q "download.talmeza.example" /etc/hosts || echo "127.0.0.1 download.talmeza.example" >> /etc/hosts
 if [ -f nginx.pid ] && kill -0 "$(cat nginx.pid)" 2>/dev/null; then
     nginx -p "$PWD/" -c nginx.conf -s reload
