@@ -106,7 +106,6 @@ namespace WinIn.Tests
         public void Cancel_RightAfterInstall_EndsCancelledAndEnablesInstall()
         {
             Serve("BraveBrowserSetup.exe", 6 * 1024 * 1024);
-            Directory.CreateDirectory(Downloads);
             var form = Open();
             try
             {
