@@ -142,13 +142,13 @@ namespace WinIn
 
             // CancellationTokenSource của lần chạy hiện tại (đã là field thì chỉ gán)
             cts = new CancellationTokenSource();
+            var tasks = new List<Task>();
 
             try
             {
                 // Slot giới hạn đồng thời
                 var gate = new SemaphoreSlim(MAX_PARALLEL_FILES);
                 int finished = 0;
-                var tasks = new List<Task>();
 
                 foreach (var spec in selected)
                 {
@@ -221,6 +221,9 @@ namespace WinIn
             }
             catch (OperationCanceledException)
             {
+                // Hủy lúc còn app chờ slot: đợi các app đang tải dừng hẳn (status của chúng hiện trước) rồi mới bật lại UI / dispose cts
+                try { await Task.WhenAll(tasks); } catch { }
+                await Task.Yield();
                 UI(() => lblStatus.Text = "Đã hủy.");
             }
             catch (Exception ex)

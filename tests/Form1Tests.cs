@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -47,12 +48,18 @@ namespace WinIn.Tests
         private static void Tick(Form1 form, string title) =>
             ((FlowLayoutPanel)Field(form, "flowApps")).Controls.Cast<CheckBox>().Single(b => b.Text.Trim() == title).Checked = true;
 
+        // Bơm message cho đến khi done() đúng hoặc hết ms.
+        private static void Pump(Func<bool> done, int ms)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!done() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(10); }
+        }
+
         // Bơm message cho đến khi nút "Cài đặt" bật lại (lần cài kết thúc), trả về lblStatus.
         private static string WaitDone(Form1 form)
         {
             var install = (Button)Field(form, "btnInstall");
-            var sw = Stopwatch.StartNew();
-            while (!install.Enabled && sw.Elapsed < TimeSpan.FromSeconds(60)) { Application.DoEvents(); Thread.Sleep(10); }
+            Pump(() => install.Enabled, 60000);
             Assert.True(install.Enabled, "lần cài không kết thúc");
             return ((Label)Field(form, "lblStatus")).Text;
         }
@@ -113,6 +120,22 @@ namespace WinIn.Tests
                 ((Button)Field(form, "btnInstall")).PerformClick();
                 ((Button)Field(form, "btnCancel")).PerformClick();
                 Assert.Equal("Đã hủy.", WaitDone(form));
+
+                // Hủy khi app thứ tư còn chờ slot: UI chỉ bật lại khi ba app đang tải đã dừng hẳn.
+                Directory.CreateDirectory(Downloads);
+                foreach (var name in new[] { "UltraViewer_setup", "ZaloSetup", "foxit_reader" })
+                {
+                    Serve(name + ".exe", 20 * 1024 * 1024);
+                    foreach (var f in Directory.GetFiles(Downloads, name + "*.exe")) File.Delete(f);
+                }
+                foreach (var title in new[] { "Ultra view", "Zalo PC", "Foxit Reader" }) Tick(form, title);
+                var cancel = (Button)Field(form, "btnCancel");
+                ((Button)Field(form, "btnInstall")).PerformClick();
+                // Bấm "Hủy" khi ba app đang tải dở (qua hàng message của UI, như người dùng bấm).
+                Task.Delay(150).ContinueWith(_ => form.BeginInvoke(new Action(cancel.PerformClick)));
+                Assert.Equal("Đã hủy.", WaitDone(form));
+                Pump(() => false, 1000); // không còn status nào của các app đến sau "Đã hủy."
+                Assert.Equal("Đã hủy.", ((Label)Field(form, "lblStatus")).Text);
             }
             finally { form.Close(); }
         }
