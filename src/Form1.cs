@@ -103,10 +103,9 @@ namespace WinIn
         private void ApplyButtonWidths()
         {
             var padding = flowApps.Padding.Left + flowApps.Padding.Right;
-            int cols = 3;
-            int extraMargin = cols * 12; // 6px mỗi bên
+            int extraMargin = COLUMNS * 12; // 6px mỗi bên
             int availableWidth = Math.Max(100, flowApps.ClientSize.Width - padding) - extraMargin;
-            int w = availableWidth / cols;
+            int w = availableWidth / COLUMNS;
 
             foreach (Control c in flowApps.Controls)
             {
@@ -597,8 +596,8 @@ namespace WinIn
             // ---- 2) Chuẩn bị file đích & số phần ----
             long length = total.Value;
             // mặc định 8 phần, không quá 16
-            int parts = 8;
-            const long MinPartSize = 4L * 1024 * 1024; // 4MB
+            int parts = DEFAULT_PARTS;
+            const long MinPartSize = MIN_PART_SIZE_MB * 1024L * 1024; // 4MB
             parts = (int)Math.Min(MAX_PARTS, Math.Max(1, length / MinPartSize));
             // ép tối thiểu 8 phần
             if (parts < DEFAULT_PARTS) parts = DEFAULT_PARTS;
@@ -608,7 +607,7 @@ namespace WinIn
             if (!string.IsNullOrEmpty(dir)) System.IO.Directory.CreateDirectory(dir);
 
             // Tạo file sẵn với kích thước cuối cùng
-            using (var fs = new FileStream(destinationPath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read, 1024 * 1024, FileOptions.RandomAccess))
+            using (var fs = new FileStream(destinationPath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read, IO_BUFFER_BYTES, FileOptions.RandomAccess))
             {
                 fs.SetLength(length);
             }
@@ -639,7 +638,7 @@ namespace WinIn
                     using var accessor = mmf.CreateViewAccessor(start, viewSize, System.IO.MemoryMappedFiles.MemoryMappedFileAccess.Write);
                     using var input = await resp.Content.ReadAsStreamAsync(cancellationToken);
 
-                    byte[] buffer = new byte[1024 * 1024];
+                    byte[] buffer = new byte[IO_BUFFER_BYTES];
                     long pos = 0;
                     int read;
                     while ((read = await input.ReadAsync(buffer, 0, buffer.Length, cancellationToken)) > 0)
@@ -672,9 +671,9 @@ namespace WinIn
 
             using var input = await response.Content.ReadAsStreamAsync(cancellationToken);
             using var output = new FileStream(destinationPath, FileMode.Create, FileAccess.Write,
-                FileShare.None, 1024 * 1024, /*useAsync*/ true); // buffer 1 MB
+                FileShare.None, IO_BUFFER_BYTES, /*useAsync*/ true); // buffer 1 MB
 
-            byte[] buffer = new byte[1024 * 1024]; // 1 MB
+            byte[] buffer = new byte[IO_BUFFER_BYTES]; // 1 MB
             long read = 0;
             int bytesRead;
             int lastPercent = -1; // để tránh spam progress lặp lại cùng %
